@@ -680,7 +680,7 @@ public sealed class MainForm : Form
                     score += 300 + parts.Length * 30;
             }
 
-            if (p.Title.Length > 0)
+            if (score > 0 && p.Title.Length > 0)
                 score += 40;
 
             if (score > 0)
@@ -906,7 +906,7 @@ public sealed class MainForm : Form
                     score += 300 + parts.Length * 30;
             }
 
-            if (p.Title.Length > 0)
+            if (score > 0 && p.Title.Length > 0)
                 score += 40;
 
             if (score > 0)
