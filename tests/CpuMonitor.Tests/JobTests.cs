@@ -50,65 +50,51 @@ public class JobTests
     [Fact]
     public void TopProcessList_ListsABusyChildAndAClickSelectsIt()
     {
-        using (Process child = StartBusyChild())
+        WithBusyChild(delegate(Process child)
         {
-            try
-            {
-                MainForm form = ShowMainForm();
-                Pump(1600);
-                ListBox list = Get<ListBox>(form, "topProcessList");
-                int row = list.Items.Cast<object>().ToList().FindIndex(x => x.ToString().EndsWith(" pid " + child.Id));
-                Assert.True(row >= 3, "rows: " + string.Join(" / ", list.Items.Cast<object>()));
+            MainForm form = ShowMainForm();
+            Pump(1600);
+            ListBox list = Get<ListBox>(form, "topProcessList");
+            int row = list.Items.Cast<object>().ToList().FindIndex(x => x.ToString().EndsWith(" pid " + child.Id));
+            Assert.True(row >= 3, "rows: " + string.Join(" / ", list.Items.Cast<object>()));
 
-                list.SelectedIndex = row;
-                Assert.Equal(BusyName + ".exe | pid " + child.Id, Get<ComboBox>(form, "processFilter").Text);
-                Assert.StartsWith(BusyName + " pid " + child.Id + " ", Get<Label>(form, "status").Text);
-                Close(form);
-            }
-            finally
-            {
-                child.Kill();
-            }
-        }
+            list.SelectedIndex = row;
+            Assert.Equal(BusyName + ".exe | pid " + child.Id, Get<ComboBox>(form, "processFilter").Text);
+            Assert.StartsWith(BusyName + " pid " + child.Id + " ", Get<Label>(form, "status").Text);
+            Close(form);
+        });
     }
 
     [Fact]
     public void ProcessSearch_ListsCandidatesSelectsOnReturnOrPickAndSaysNotFound()
     {
-        using (Process child = StartBusyChild())
+        WithBusyChild(delegate(Process child)
         {
-            try
-            {
-                MainForm form = ShowMainForm();
-                ComboBox box = Get<ComboBox>(form, "processFilter");
-                Label status = Get<Label>(form, "status");
-                KeyEventArgs enter = new KeyEventArgs(Keys.Return);
+            MainForm form = ShowMainForm();
+            ComboBox box = Get<ComboBox>(form, "processFilter");
+            Label status = Get<Label>(form, "status");
+            KeyEventArgs enter = new KeyEventArgs(Keys.Return);
 
-                box.Text = BusyName;
-                Call(form, "UpdateProcessDropDown");
-                int item = box.Items.Cast<object>().ToList().FindIndex(x => x.ToString().StartsWith(BusyName + ".exe | pid " + child.Id));
-                Assert.True(item >= 0);
-                Call(box, "OnKeyDown", enter);
-                Assert.StartsWith(BusyName + " pid ", status.Text);
+            box.Text = BusyName;
+            Call(form, "UpdateProcessDropDown");
+            int item = box.Items.Cast<object>().ToList().FindIndex(x => x.ToString().StartsWith(BusyName + ".exe | pid " + child.Id));
+            Assert.True(item >= 0);
+            Call(box, "OnKeyDown", enter);
+            Assert.StartsWith(BusyName + " pid ", status.Text);
 
-                box.SelectedIndex = item;
-                Call(box, "OnSelectionChangeCommitted", EventArgs.Empty);
-                Assert.StartsWith(BusyName + " pid " + child.Id + " ", status.Text);
+            box.SelectedIndex = item;
+            Call(box, "OnSelectionChangeCommitted", EventArgs.Empty);
+            Assert.StartsWith(BusyName + " pid " + child.Id + " ", status.Text);
 
-                box.Text = "no-such-process-here";
-                Call(box, "OnKeyDown", enter);
-                Assert.StartsWith("no-such-process-here: not found | CPU total: ", status.Text);
+            box.Text = "no-such-process-here";
+            Call(box, "OnKeyDown", enter);
+            Assert.StartsWith("no-such-process-here: not found | CPU total: ", status.Text);
 
-                box.Text = "";
-                Call(box, "OnKeyDown", enter);
-                Assert.StartsWith("CPU total: ", status.Text);
-                Close(form);
-            }
-            finally
-            {
-                child.Kill();
-            }
-        }
+            box.Text = "";
+            Call(box, "OnKeyDown", enter);
+            Assert.StartsWith("CPU total: ", status.Text);
+            Close(form);
+        });
     }
 
     [Fact]
@@ -189,38 +175,31 @@ public class JobTests
     [Fact]
     public void Trace_StartsDrawsTheSelectedProcessAndTopNamesThenStops()
     {
-        using (Process child = StartBusyChild())
+        WithBusyChild(delegate(Process child)
         {
-            try
-            {
-                MainForm form = ShowMainForm();
-                Button trace = Get<Button>(form, "etwButton");
-                EtwKernelMonitor etw = Get<EtwKernelMonitor>(form, "etw");
-                CpuGraphControl graph = Get<CpuGraphControl>(form, "graph");
-                ComboBox box = Get<ComboBox>(form, "processFilter");
+            MainForm form = ShowMainForm();
+            Button trace = Get<Button>(form, "etwButton");
+            EtwKernelMonitor etw = Get<EtwKernelMonitor>(form, "etw");
+            CpuGraphControl graph = Get<CpuGraphControl>(form, "graph");
+            ComboBox box = Get<ComboBox>(form, "processFilter");
 
-                trace.PerformClick();
-                Assert.True(etw.IsRunning);
-                box.Text = BusyName + ".exe | pid " + child.Id;
-                Call(box, "OnKeyDown", new KeyEventArgs(Keys.Return));
-                Pump(2500);
+            trace.PerformClick();
+            Assert.True(etw.IsRunning);
+            box.Text = BusyName + ".exe | pid " + child.Id;
+            Call(box, "OnKeyDown", new KeyEventArgs(Keys.Return));
+            Pump(2500);
 
-                Assert.Contains(" | trace on", Get<Label>(form, "status").Text);
-                Assert.Contains(BusyName, Get<string[]>(graph, "topProcNames"));
-                Assert.True(Get<float[]>(graph, "procValues").Sum() > 50f, "overlay " + string.Join(",", Get<float[]>(graph, "procValues")));
+            Assert.Contains(" | trace on", Get<Label>(form, "status").Text);
+            Assert.Contains(BusyName, Get<string[]>(graph, "topProcNames"));
+            Assert.True(Get<float[]>(graph, "procValues").Sum() > 50f, "overlay " + string.Join(",", Get<float[]>(graph, "procValues")));
 
-                trace.PerformClick();
-                Assert.False(etw.IsRunning);
-                Pump(600);
-                Assert.DoesNotContain(BusyName, Get<string[]>(graph, "topProcNames"));
-                Assert.DoesNotContain(" | trace on", Get<Label>(form, "status").Text);
-                Close(form);
-            }
-            finally
-            {
-                child.Kill();
-            }
-        }
+            trace.PerformClick();
+            Assert.False(etw.IsRunning);
+            Pump(600);
+            Assert.DoesNotContain(BusyName, Get<string[]>(graph, "topProcNames"));
+            Assert.DoesNotContain(" | trace on", Get<Label>(form, "status").Text);
+            Close(form);
+        });
     }
 
     [Fact]

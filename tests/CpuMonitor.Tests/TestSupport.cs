@@ -58,10 +58,20 @@ internal static class TestSupport
 
     public const string BusyName = "sha1sum";
 
-    /// <summary>A child process that keeps one CPU busy.</summary>
-    public static Process StartBusyChild()
+    /// <summary>Runs the body beside a child process that keeps one CPU busy, and ends the child.</summary>
+    public static void WithBusyChild(Action<Process> body)
     {
-        return Process.Start(new ProcessStartInfo(BusyName, "/dev/zero") { UseShellExecute = false });
+        using (Process child = Process.Start(new ProcessStartInfo(BusyName, "/dev/zero") { UseShellExecute = false }))
+        {
+            try
+            {
+                body(child);
+            }
+            finally
+            {
+                child.Kill();
+            }
+        }
     }
 
     /// <summary>Where WindowStateStore keeps the window place: under the tests' own folder.</summary>
