@@ -32,7 +32,7 @@ typedef void (*event_record_callback)(void *record);
 
 typedef struct {
     int pid, tid, cpu;
-    unsigned long long run_ns;
+    unsigned long long run_ns, gained_ns;
     int seen;
 } thread_state;
 
@@ -114,10 +114,9 @@ static thread_state *find_thread(int tid) {
 }
 
 /* Walks /proc/PID/task; new threads get an event of the given opcode and count their whole run
- * time as gained. Returns the gain of each known thread in gained_ns (index as in threads). */
-static void scan_threads(int new_opcode, unsigned long long **gained_ns) {
+ * time as gained. Each thread keeps the run time it gained since the last walk. */
+static void scan_threads(int new_opcode) {
     for (size_t i = 0; i < thread_count; i++) threads[i].seen = 0;
-    unsigned long long *gained = NULL;
     DIR *proc = opendir("/proc");
     struct dirent *p, *t;
     while (proc && (p = readdir(proc))) {
@@ -140,22 +139,17 @@ static void scan_threads(int new_opcode, unsigned long long **gained_ns) {
             }
             s->seen = 1;
             s->cpu = cpu;
-            gained = realloc(gained, thread_count * sizeof *gained);
-            gained[s - threads] = run_ns > s->run_ns ? run_ns - s->run_ns : 0;
+            s->gained_ns = run_ns > s->run_ns ? run_ns - s->run_ns : 0;
             s->run_ns = run_ns;
         }
         if (tasks) closedir(tasks);
     }
     if (proc) closedir(proc);
-    /* Threads that ended drop out, with their gains kept in step. */
+    /* Threads that ended drop out. */
     size_t kept = 0;
-    for (size_t i = 0; i < thread_count; i++) {
-        if (!threads[i].seen) continue;
-        if (gained) gained[kept] = gained[i];
-        threads[kept++] = threads[i];
-    }
+    for (size_t i = 0; i < thread_count; i++)
+        if (threads[i].seen) threads[kept++] = threads[i];
     thread_count = kept;
-    *gained_ns = gained;
 }
 
 uint32_t StartTraceW(uint64_t *session_handle, const uint16_t *name, uint8_t *properties) {
@@ -209,30 +203,26 @@ uint32_t CloseTrace(uint64_t trace_handle) {
 uint32_t ProcessTrace(uint64_t *handles, uint32_t count, void *start_time, void *end_time) {
     (void)start_time, (void)end_time;
     if (!handles || count < 1 || handles[0] != TRACE_HANDLE || !trace_open) return ERROR_INVALID_HANDLE;
-    unsigned long long *gained = NULL;
     int64_t cursor[MAX_CPUS] = {0};
     thread_count = 0;
-    scan_threads(3, &gained);
-    free(gained);
+    scan_threads(3);
     int64_t last_poll = now_100ns();
     while (session_running && trace_open) {
         usleep(50000);
-        scan_threads(1, &gained);
+        scan_threads(1);
         for (int cpu = 0; cpu < MAX_CPUS && (enable_flags & EVENT_TRACE_FLAG_CSWITCH); cpu++) {
             int64_t t = cursor[cpu] > last_poll ? cursor[cpu] : last_poll;
             int previous = 0;
             for (size_t i = 0; i < thread_count; i++) {
-                if (threads[i].cpu != cpu || gained[i] == 0) continue;
+                if (threads[i].cpu != cpu || threads[i].gained_ns == 0) continue;
                 emit_switch(cpu, t, threads[i].tid, previous);
-                t += (int64_t)(gained[i] / 100);
+                t += (int64_t)(threads[i].gained_ns / 100);
                 previous = threads[i].tid;
             }
             /* Each CPU ends on the idle thread 0 until the next poll. */
             if (previous != 0) emit_switch(cpu, t, 0, previous);
             cursor[cpu] = t;
         }
-        free(gained);
-        gained = NULL;
         last_poll = now_100ns();
     }
     return ERROR_SUCCESS;
