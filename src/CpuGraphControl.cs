@@ -102,7 +102,8 @@ public sealed class CpuGraphControl : Control
             Reset(newValues.Length);
         }
 
-        values = (float[])newValues.Clone();
+        // An empty array leaves Reset's one core, which is then shown as zero.
+        values = newValues.Length == cores ? (float[])newValues.Clone() : new float[cores];
         // Optional arrays of the wrong length are replaced with zeroed arrays, so a mismatched
         // process trace shows as no trace rather than indexing out of range.
         procValues = newProcValues != null && newProcValues.Length == values.Length ? (float[])newProcValues.Clone() : new float[values.Length];

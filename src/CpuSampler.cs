@@ -71,7 +71,9 @@ public sealed class CpuSampler {
   }
 
   private static SystemProcessorPerformanceInformation[] Query() {
-    int processors = Environment.ProcessorCount;
+    // Class 8 answers for every processor of the group, up to 64, even where affinity or a CPU
+    // limit lowers the managed count, so the buffer is sized for at least 64.
+    int processors = Math.Max(64, Environment.ProcessorCount);
     int size = Marshal.SizeOf(typeof(SystemProcessorPerformanceInformation));
     int bufferLength = processors * size;
     IntPtr buffer = Marshal.AllocHGlobal(bufferLength);

@@ -26,6 +26,10 @@ public class JobTests
         Assert.Equal(Environment.ProcessorCount, Get<int>(graph, "cores"));
         Assert.True(Get<List<float[]>>(graph, "history").Count >= 2);
         Assert.StartsWith("CPU total: ", Get<string>(graph, "caption"));
+
+        // An empty sample leaves one box at zero.
+        graph.SetValues(new float[0], 0f, "");
+        Assert.Equal(new[] { 0f }, Get<float[]>(graph, "values"));
         Close(form);
     }
 
