@@ -149,7 +149,7 @@ public sealed class CpuGraphControl : Control
         using (Pen grid = new Pen(Color.FromArgb(40, 45, 54)))
         using (Pen affinity = new Pen(Color.FromArgb(240, 120, 90), 2.0f))
         using (Pen affinityActive = new Pen(Color.FromArgb(100, 200, 255), 2.0f))
-        using (SolidBrush affMiniBrush = new SolidBrush(Color.FromArgb(80, 170, 255)))
+        using (SolidBrush barBrush = new SolidBrush(Color.FromArgb(80, 170, 255)))
         using (SolidBrush maxMarker = new SolidBrush(Color.FromArgb(255, 170, 70)))
         using (Pen graph = new Pen(Color.FromArgb(90, 210, 140), 1.0f))
         {
@@ -246,7 +246,7 @@ public sealed class CpuGraphControl : Control
                 // a 50% load on a 100 px frame gives a 50 px bar.
                 int barH = (int)(barFrame.Height * Clamp(values[i], 0, 100) / 100.0f);
                 Rectangle bar = new Rectangle(barFrame.X, barFrame.Bottom - barH, barFrame.Width, barH);
-                g.FillRectangle(affMiniBrush, bar);
+                g.FillRectangle(barBrush, bar);
 
                 // Optional process trace is drawn alongside the total-CPU bar,
                 // so it never changes the total-CPU measurement.
@@ -373,13 +373,12 @@ public sealed class CpuGraphControl : Control
         {
             return "";
         }
-        string n = name;
-        if (n.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
+        if (name.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
         {
-            n = n.Substring(0, n.Length - 4);
+            name = name.Substring(0, name.Length - 4);
         }
         // Names are cut to 7 characters to fit inside a box; "explorer.exe" becomes "explore".
-        return n.Length > 7 ? n.Substring(0, 7) : n;
+        return name.Length > 7 ? name.Substring(0, 7) : name;
     }
 
     private void DrawMiniGraph(Graphics g, Rectangle r, Pen graphPen, Pen gridPen)

@@ -35,8 +35,7 @@ public static class WindowStateStore {
                 return;
             }
 
-            Size minSize = form.MinimumSize;
-            width = Math.Max(minSize.Width, width);
+            width = Math.Max(form.MinimumSize.Width, width);
             height = Math.Max(form.MinimumSize.Height, height);
 
             Rectangle desired = new Rectangle(x, y, width, height);
